@@ -29,6 +29,24 @@ static class Repo
         }
     }
 
+    /// <summary>CommonApplicationData\lanvara\MomClient as Mono has it: MomClientS's settings and MO store.</summary>
+    public const string MomClient = "/usr/share/lanvara/MomClient";
+
+    /// <summary>Empties MomClient's folder, then lays out the MO store from the seed.</summary>
+    public static void ResetMomClient()
+    {
+        if (Directory.Exists(MomClient))
+            Directory.Delete(MomClient, true);
+        Directory.CreateDirectory(MomClient + "/MoRoot");
+        SeedMo(MomClient + "/MoRoot.stg");
+    }
+
+    /// <summary>The value stored in an MO node, a path with '/'.</summary>
+    public static byte[] MoValue(string node)
+    {
+        return File.ReadAllBytes(MomClient + "/MoRoot.stg/" + node + "/__Value__");
+    }
+
     /// <summary>A new folder with the MO nodes laid out by the seed.</summary>
     public static string SeedMo(string folder)
     {

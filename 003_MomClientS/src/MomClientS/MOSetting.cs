@@ -21,7 +21,7 @@ namespace MomClientS
         {
             // The store file path must be set before any read or write through MoStg, so this runs
             // first.
-            StructStorageInterface.MoStg.SetMoFilePath(System.Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + @"\inventit\MomClient\MoRoot.stg");
+            StructStorageInterface.MoStg.SetMoFilePath(System.Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + @"\lanvara\MomClient\MoRoot.stg");
 
             // set ManMod Reader
 
@@ -51,8 +51,8 @@ namespace MomClientS
             return gdid;
         }
 
-        public string getManufacturer() { return "Microsoft"; }
-        public string getModelName() { return "Windows Generic Agent"; }
+        public string getManufacturer() { return m_ManModReaderFromMo.getManufacturer(); }
+        public string getModelName() { return m_ManModReaderFromMo.getModelName(); }
 
         private void writeToMOSettingFile(string data, string path)
         {

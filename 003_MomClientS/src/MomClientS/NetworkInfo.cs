@@ -21,7 +21,7 @@ namespace MomClientS
                 return null;
 
             Func<NetworkInterface, bool> isWlan = x => x.NetworkInterfaceType == NetworkInterfaceType.Wireless80211;
-            Func<NetworkInterface, long> order = x => x.GetIPStatistics().BytesReceived;
+            Func<NetworkInterface, long> order = x => x.GetIPv4Statistics().BytesReceived;
 
             // Wireless adapters take precedence. Within the chosen group, the one with the most
             // received bytes wins.
