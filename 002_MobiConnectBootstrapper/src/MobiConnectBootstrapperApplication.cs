@@ -1,3 +1,5 @@
+[assembly: Microsoft.Tools.WindowsInstallerXml.Bootstrapper.BootstrapperApplication(typeof(MobiConnectBootstrapper.MobiConnectBootstrapperApplication))]
+
 namespace MobiConnectBootstrapper
 {
     using Microsoft.Tools.WindowsInstallerXml.Bootstrapper;

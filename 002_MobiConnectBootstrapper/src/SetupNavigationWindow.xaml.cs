@@ -23,6 +23,8 @@ namespace MobiConnectBootstrapper
         /// </summary>
         private void SetupNavigationWindow_OnNavigated(object sender, System.Windows.Navigation.NavigationEventArgs e)
         {
+            // WPF doesn't pass the window's DataContext on to the pages navigated into it.
+            ((FrameworkElement)e.Content).DataContext = this.DataContext;
         }
     }
 }

@@ -1,0 +1,15 @@
+namespace MobiConnectBootstrapper
+{
+    using System.Windows.Controls;
+
+    /// <summary>
+    /// Start page of an install or upgrade.
+    /// </summary>
+    public partial class WelcomePage : Page
+    {
+        public WelcomePage()
+        {
+            this.InitializeComponent();
+        }
+    }
+}
