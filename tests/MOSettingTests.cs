@@ -19,6 +19,7 @@ public class MOSettingTests : IDisposable
 
     public void Dispose()
     {
+        Environment.SetEnvironmentVariable("DMI_ID_DIR", null);
         Directory.Delete(firmware, true);
     }
 
