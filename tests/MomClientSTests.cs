@@ -11,7 +11,8 @@ public class MomClientSTests : IDisposable
 {
     const string Settings = Repo.MomClient + "/MoRoot/";
     readonly string profile = Path.Combine(Path.GetTempPath(), "MomClientSTests-" + Guid.NewGuid().ToString("N"));
-    readonly Process server;
+    readonly string port;
+    Process server;
 
     public MomClientSTests()
     {
@@ -19,7 +20,12 @@ public class MomClientSTests : IDisposable
         Directory.CreateDirectory(Path.Combine(profile, "Documents"));
         File.WriteAllText(Path.Combine(profile, "sys_vendor"), "Contoso Ltd.");
         File.WriteAllText(Path.Combine(profile, "product_name"), "Model X1");
-        string port = Regex.Match(File.ReadAllText(Shipped("ServerInfo.ini")), @"127\.0\.0\.1:(\d+)/").Groups[1].Value;
+        port = Regex.Match(File.ReadAllText(Shipped("ServerInfo.ini")), @"127\.0\.0\.1:(\d+)/").Groups[1].Value;
+        StartServer();
+    }
+
+    void StartServer()
+    {
         server = Process.Start(new ProcessStartInfo("mono", Repo.Output("stubs/EnrollServer", "EnrollServer.exe") + " " + port)
         {
             UseShellExecute = false,
@@ -28,10 +34,15 @@ public class MomClientSTests : IDisposable
         server.StandardOutput.ReadLine();
     }
 
-    public void Dispose()
+    void StopServer()
     {
         server.Kill();
         server.WaitForExit();
+    }
+
+    public void Dispose()
+    {
+        StopServer();
         Directory.Delete(profile, true);
     }
 
@@ -111,6 +122,9 @@ public class MomClientSTests : IDisposable
         var mo = new MOSetting();
         Assert.Equal(mo.getGDID(), Text("DevInfo/DevId"));
         Assert.Equal(mo.getMacAddr(), Text("DevDetail/MACAddress"));
+
+        StopServer();
+        StartServer();
 
         string wap = new System.Net.WebClient().DownloadString("http://127.0.0.1:8089/wap?devId=" + Uri.EscapeDataString(mo.getGDID()));
         Assert.Contains("name=\"AAUTHNAME\" value=\"" + Text("DMAcc/AppAuth/ClCred0/AAuthName") + "\"", wap);

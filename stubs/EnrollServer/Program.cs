@@ -1,7 +1,7 @@
 // Stand-in for the company's enrollment servers, which can't be had here: the registration server
 // (REGISTER_SERVER_URL, POST /register) and the setup-information server (NOBRAIN_SERVER_URL,
 // GET /setup), with each registered device's wap-provisioningdoc (GET /wap). Accounts come from
-// accounts.txt beside it; registrations are kept while it runs.
+// accounts.txt beside it; registrations are kept in registrations.txt beside it, a line per device.
 // Usage: EnrollServer.exe PORT [PROVIDER-ID] [DM-SERVER-ADDRESS]
 using System;
 using System.Collections.Generic;
@@ -26,6 +26,7 @@ namespace EnrollServer
     {
         static readonly Dictionary<string, Device> devices = new Dictionary<string, Device>();
         static readonly RandomNumberGenerator random = RandomNumberGenerator.Create();
+        static readonly string registrations = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "registrations.txt");
 
         static byte[] RandomBytes(int count)
         {
@@ -44,6 +45,29 @@ namespace EnrollServer
             return new XElement("parm", new XAttribute("name", name), new XAttribute("value", value));
         }
 
+        /// <summary>A line per device: its ID, owner, man, mod, client name and secrets, then its account's fields, each URL-encoded.</summary>
+        static void SaveRegistrations()
+        {
+            File.WriteAllLines(registrations, devices.Select(pair => string.Join(",",
+                new[] { pair.Key, pair.Value.Owner, pair.Value.Man, pair.Value.Mod, pair.Value.ClientName, pair.Value.ClientSecret, pair.Value.ServerSecret }
+                    .Concat(pair.Value.Account).Select(HttpUtility.UrlEncode))));
+        }
+
+        static void LoadRegistrations()
+        {
+            if (!File.Exists(registrations))
+                return;
+            foreach (string line in File.ReadAllLines(registrations).Where(line => line.Length > 0))
+            {
+                string[] fields = line.Split(',').Select(HttpUtility.UrlDecode).ToArray();
+                devices[fields[0]] = new Device
+                {
+                    Owner = fields[1], Man = fields[2], Mod = fields[3], ClientName = fields[4], ClientSecret = fields[5], ServerSecret = fields[6],
+                    Account = fields.Skip(7).ToArray(),
+                };
+            }
+        }
+
         static void Main(string[] args)
         {
             string prefix = "http://127.0.0.1:" + int.Parse(args[0]) + "/";
@@ -51,6 +75,7 @@ namespace EnrollServer
             string dmAddress = args.Length > 2 ? args[2] : prefix + "dm";
             List<string[]> accounts = File.ReadAllLines(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "accounts.txt"))
                 .Where(line => line.Length > 0 && line[0] != '#').Select(line => line.Split(',')).ToList();
+            LoadRegistrations();
 
             var listener = new HttpListener();
             listener.Prefixes.Add(prefix);
@@ -83,10 +108,12 @@ namespace EnrollServer
                                 Account = account, Owner = query["ownerName"], Man = query["man"], Mod = query["mod"],
                                 ClientName = "client-" + RandomHex(8), ClientSecret = RandomHex(16), ServerSecret = RandomHex(16),
                             };
+                            SaveRegistrations();
                             status = 200;
                         }
                         else if (devices.Remove(devId))
                         {
+                            SaveRegistrations();
                             status = 200;
                         }
                         break;
