@@ -19,7 +19,6 @@ namespace MomClientS
 
         private bool enrol = true;
         private bool silent = false;
-        private bool autoChallengeEnroll = false;
 
         private readonly TextBox companyIdBox = new TextBox();
         private readonly TextBox uidBox = new TextBox();
@@ -79,11 +78,10 @@ namespace MomClientS
                 uidBox.Text = inputData.enrollUId;
                 passwordBox.Text = inputData.enrollPassword;
                 ownerNameBox.Text = inputData.enrollOwnerName;
-                autoChallengeEnroll = inputData.autoChallengeEnroll;
-            }
-            if (autoChallengeEnroll)
-            {
-                challengeEnroll();
+                if (inputData.autoChallengeEnroll)
+                {
+                    challengeEnroll();
+                }
             }
         }
 
