@@ -157,7 +157,7 @@ namespace IviClientUi
 
                     // Header is 12 bytes, which leaves 84 bytes, or 42 UTF-16 chars, for the
                     // password. A 42-char password fills the buffer with no room for a terminator,
-                    // and a longer one throws from BlockCopy before the try block.
+                    // and a longer one throws from BlockCopy inside the try block, leaving ret -1.
                     byte[] sendb = new byte[96];
                     System.Diagnostics.Process prc = System.Diagnostics.Process.GetCurrentProcess();
                     uint magic = 0x12345678;
@@ -167,10 +167,10 @@ namespace IviClientUi
                     pos = setSendBuffer(sendb, pos, magic);
                     pos = setSendBuffer(sendb, pos, id);
                     pos = setSendBuffer(sendb, pos, cmd);
-                    pos = setSendBuffer(sendb, pos, aPassword);
 
                     try
                     {
+                        pos = setSendBuffer(sendb, pos, aPassword);
                         // Only this call has a 10-second timeout, so that checkPassword can report
                         // -2 instead of hanging.
                         stream.Connect(10000);
@@ -192,10 +192,8 @@ namespace IviClientUi
                     }
                     catch (Exception e)
                     {
-                        // Timeouts are found by comparing the exception text with the
-                        // Japanese-locale message, so on other UI cultures a timeout returns -1
-                        // instead of -2.
-                        if (e.Message == "操作がタイムアウトしました。")
+                        // A timeout is told by the exception's type, whatever the UI culture.
+                        if (e is TimeoutException)
                         {
                             ret = -2;
                         }
