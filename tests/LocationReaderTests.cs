@@ -11,6 +11,8 @@ public class LocationReaderTests
 
         Assert.Equal(0, Repo.Run("mono", exe, out stdout, out stderr, "GNSS_POSITION", "35.681236,139.767125"));
         Assert.Equal("{\"latitude\":35.681236,\"longitude\":139.767125}", stdout.Trim());
+        Assert.Equal(0, Repo.Run("mono", exe, out stdout, out stderr, "GNSS_POSITION", "35.681236,139.767125", "LC_ALL", "de_DE.UTF-8"));
+        Assert.Equal("{\"latitude\":35.681236,\"longitude\":139.767125}", stdout.Trim());
 
         Assert.Equal(252, Repo.Run("mono", exe, out stdout, out stderr, "GNSS_ACCESS", "denied"));
         Assert.Equal("Invalid", stdout.Trim());

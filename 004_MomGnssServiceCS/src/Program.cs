@@ -46,8 +46,9 @@ namespace MomGnssServiceCS
             double Longitude = position.Coordinate.Point.Position.Longitude;
 
             // Doubled braces emit literal braces in the format string, giving
-            // {"latitude":..,"longitude":..}.
-            System.Console.WriteLine("{{\"latitude\":{0},\"longitude\":{1}}}", Latitude, Longitude);
+            // {"latitude":..,"longitude":..}; InvariantCulture keeps a dot as the decimal separator
+            // under any locale.
+            System.Console.WriteLine(string.Format(System.Globalization.CultureInfo.InvariantCulture, "{{\"latitude\":{0},\"longitude\":{1}}}", Latitude, Longitude));
 
             return GNSS_ERR_OK;
         }
