@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Text;
+using System.Xml.Linq;
 using MomClientS;
 using Xunit;
 
@@ -31,22 +32,28 @@ public class MOSettingTests : IDisposable
     [Fact]
     public void WapProvisioningdocGoesIntoTheMo()
     {
-        var mo = new MOSetting();
-        Assert.True(mo.LoadWapProvisioningdoc("<wap-provisioningdoc><characteristic type=\"APPLICATION\">"
+        string doc = "<wap-provisioningdoc><characteristic type=\"APPLICATION\">"
             + "<parm name=\"PROVIDER-ID\" value=\"provider\"/><parm name=\"ADDR\" value=\"https://dm.example/\"/>"
             + "<characteristic type=\"APPAUTH\"><parm name=\"AAUTHLEVEL\" value=\"CLCRED\"/><parm name=\"AAUTHNAME\" value=\"client\"/><parm name=\"AAUTHSECRET\" value=\"clientSecret\"/></characteristic>"
             + "<characteristic type=\"APPAUTH\"><parm name=\"AAUTHLEVEL\" value=\"SRVCRED\"/><parm name=\"AAUTHSECRET\" value=\"serverSecret\"/><parm name=\"AAUTHDATA\" value=\"AAEC/w==\"/></characteristic>"
-            + "</characteristic></wap-provisioningdoc>"));
+            + "</characteristic></wap-provisioningdoc>";
+        // The document as sent, then the same document indented.
+        foreach (string sent in new[] { doc, XElement.Parse(doc).ToString() })
+        {
+            Repo.ResetMomClient();
+            var mo = new MOSetting();
+            Assert.True(mo.LoadWapProvisioningdoc(sent));
 
-        Assert.Equal("provider", Text("DMAcc/ServerID"));
-        Assert.Equal("provider", Text("DMAcc/AppAuth/ServCred0/AAuthName"));
-        Assert.Equal("https://dm.example/", Text("DMAcc/AppAddr/1/Addr"));
-        Assert.Equal("client", Text("DMAcc/AppAuth/ClCred0/AAuthName"));
-        Assert.Equal("clientSecret", Text("DMAcc/AppAuth/ClCred0/AAuthSecret"));
-        Assert.Equal("serverSecret", Text("DMAcc/AppAuth/ServCred0/AAuthSecret"));
-        Assert.Equal(new byte[] { 0, 1, 2, 255 }, Repo.MoValue("DMAcc/AppAuth/ServCred0/AAuthData"));
+            Assert.Equal("provider", Text("DMAcc/ServerID"));
+            Assert.Equal("provider", Text("DMAcc/AppAuth/ServCred0/AAuthName"));
+            Assert.Equal("https://dm.example/", Text("DMAcc/AppAddr/1/Addr"));
+            Assert.Equal("client", Text("DMAcc/AppAuth/ClCred0/AAuthName"));
+            Assert.Equal("clientSecret", Text("DMAcc/AppAuth/ClCred0/AAuthSecret"));
+            Assert.Equal("serverSecret", Text("DMAcc/AppAuth/ServCred0/AAuthSecret"));
+            Assert.Equal(new byte[] { 0, 1, 2, 255 }, Repo.MoValue("DMAcc/AppAuth/ServCred0/AAuthData"));
+        }
 
-        Assert.False(mo.LoadWapProvisioningdoc("<wap-provisioningdoc><characteristic type=\"DMACC\"/></wap-provisioningdoc>"));
+        Assert.False(new MOSetting().LoadWapProvisioningdoc("<wap-provisioningdoc><characteristic type=\"DMACC\"/></wap-provisioningdoc>"));
     }
 
     [Fact]

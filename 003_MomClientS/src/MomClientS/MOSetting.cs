@@ -133,10 +133,7 @@ namespace MomClientS
                     dic[name] = reader.GetAttribute("value");
                 }
             }
-            // The result of writing is not returned, so this method always reports success.
-            writeAppAuthInfo(dic);
-
-            return true;
+            return writeAppAuthInfo(dic);
 
         }
         private bool LoadCharacteristic(XmlReader reader)
@@ -171,7 +168,9 @@ namespace MomClientS
         public bool LoadWapProvisioningdoc(string xmlString)
         {
             bool ret = true;
-            using (XmlReader reader = XmlReader.Create(new StringReader(xmlString)))
+            // Whitespace between elements is skipped, so an indented document reads as a compact
+            // one.
+            using (XmlReader reader = XmlReader.Create(new StringReader(xmlString), new XmlReaderSettings { IgnoreWhitespace = true }))
             {
                 while (reader.Read() && ret == true)
                 {

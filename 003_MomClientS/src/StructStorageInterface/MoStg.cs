@@ -126,6 +126,7 @@ namespace StructStorageInterface
             int ret = -1;
             int level = 0;
             IStorage[] storageList = null;
+            IStream istream = null;
             // Receives the byte count reported by IStream.Write; freed in finally on every path.
             IntPtr writeSizePtr = Marshal.AllocCoTaskMem(Marshal.SizeOf(typeof(int)));
 
@@ -174,7 +175,6 @@ namespace StructStorageInterface
                     if (!errOccured)
                     {   // Open stream under last storage.
                         ret = -4;
-                        IStream istream;
                         if (storageList[level].OpenStream(pathArray[level],
                                                                 System.IntPtr.Zero,
                                                                 STGM.STGM_READWRITE | STGM.STGM_SHARE_EXCLUSIVE,
@@ -194,7 +194,6 @@ namespace StructStorageInterface
                             }
                             // Commit runs even after a short write.
                             istream.Commit(1);
-                            Marshal.FinalReleaseComObject(istream);
                         }
                     }
                 }
@@ -205,7 +204,9 @@ namespace StructStorageInterface
             }
             finally
             {
-                // Free COM instances.
+                // Free COM instances, the stream first, also when a stream call threw.
+                if (istream != null)
+                    Marshal.FinalReleaseComObject(istream);
                 for (; level >= 0; level--)
                 {
                     // Walks back from the deepest slot opened. After a failed open, level still
@@ -235,6 +236,7 @@ namespace StructStorageInterface
             int ret = -1;
             int level = 0;
             IStorage[] storageList = null;
+            IStream istream = null;
             buffer = null;
             readSize = 0;
             IntPtr readSizePtr = Marshal.AllocCoTaskMem(Marshal.SizeOf(typeof(int)));
@@ -281,7 +283,6 @@ namespace StructStorageInterface
                     if (!errOccured)
                     {   // Open stream under last storage.
                         ret = -4;
-                        IStream istream;
                         if (storageList[level].OpenStream(pathArray[level],
                                                                System.IntPtr.Zero,
                                                                STGM.STGM_READWRITE | STGM.STGM_SHARE_EXCLUSIVE,
@@ -307,7 +308,6 @@ namespace StructStorageInterface
                                     ret = 0;  // Success
                                 }
                             }
-                            Marshal.FinalReleaseComObject(istream);
                         }
                     }
                 }
@@ -318,7 +318,9 @@ namespace StructStorageInterface
             }
             finally
             {
-                // Free COM instances.
+                // Free COM instances, the stream first, also when a stream call threw.
+                if (istream != null)
+                    Marshal.FinalReleaseComObject(istream);
                 for (; level >= 0; level--)
                 {
                     if (storageList[level] != null)
