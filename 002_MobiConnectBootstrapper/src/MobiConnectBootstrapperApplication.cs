@@ -77,6 +77,12 @@ namespace MobiConnectBootstrapper
 
         private delegate bool Callback(int ctrlChar);
 
+        /// <summary>
+        /// Kept for the whole run so the native thunk is not collected while registered, and so
+        /// removal passes the same instance that was added.
+        /// </summary>
+        private static readonly Callback ConsoleCtrlHandlerCallback = new Callback(ConsoleCtrlHandlerFunc);
+
         public string setupArgs;
 
         /// <summary>
@@ -147,7 +153,7 @@ namespace MobiConnectBootstrapper
             // The logger must be set before the handler is registered, because the handler calls
             // it without a null check.
             ConsoleCtrlHandlerLog = new ConsoleCtrlHandlerLogger(this.Engine.Log);
-            SetConsoleCtrlHandler(new Callback(ConsoleCtrlHandlerFunc), true);
+            SetConsoleCtrlHandler(ConsoleCtrlHandlerCallback, true);
 
             Dispatcher dispatcher = Dispatcher.CurrentDispatcher;
 
@@ -182,7 +188,7 @@ namespace MobiConnectBootstrapper
 
             this.Engine.Quit(this.ExitCode);
 
-            SetConsoleCtrlHandler(new Callback(ConsoleCtrlHandlerFunc), false);
+            SetConsoleCtrlHandler(ConsoleCtrlHandlerCallback, false);
             ConsoleCtrlHandlerLog = null;
 
             this.Engine.Log(LogLevel.Verbose, "end: MobiConnect Setup.");
@@ -214,9 +220,8 @@ namespace MobiConnectBootstrapper
             for (int i = 0; i < args.Length; ++i)
             {
                 Engine.Log(LogLevel.Verbose, String.Format("Args[{0}]:{1}", i, args[i]));
-                // An empty argument would throw here, since index 0 is read without a length
-                // check.
-                if (args[i][0] == '/' || args[i][0] == '-')
+                // An empty argument is no switch and is ignored like other plain arguments.
+                if (args[i].Length > 0 && (args[i][0] == '/' || args[i][0] == '-'))
                 {
                     var toLower = args[i].Substring(1).ToLower();
                     switch (toLower)

@@ -133,9 +133,11 @@ namespace MobiConnectBootstrapper
             }
             private set
             {
+                // The 64-bit view, where getUninstallData found the key; a 32-bit system gives its
+                // only view for it.
                 using (RegistryKey localMachine = RegistryKey.OpenBaseKey(
                     RegistryHive.LocalMachine,
-                    RegistryView.Registry32))
+                    RegistryView.Registry64))
                 {
                     using (RegistryKey target = localMachine.OpenSubKey(regSubKeyPath, true))
                     {
