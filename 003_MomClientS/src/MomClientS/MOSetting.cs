@@ -138,7 +138,6 @@ namespace MomClientS
         }
         private bool LoadCharacteristic(XmlReader reader)
         {
-            NameValueCollection dic = new NameValueCollection();
             bool ret = true;
             // The loop stops at the first failed write, leaving earlier values already stored.
             while (reader.Read() && ret == true)
@@ -203,15 +202,15 @@ namespace MomClientS
             string authlevel = collection["AAUTHLEVEL"];
             if (authlevel.Equals("CLCRED"))
             {
-                ret = writeToMOFile("DMAcc\\AppAuth\\ClCred0\\AAuthName", collection["AAUTHNAME"]);
+                ret = writeToMOFile(Constants.ACCESSPATH.CLCRED0_AAUTHNAME, collection["AAUTHNAME"]);
                 if (ret)
-                    ret = writeToMOFile("DMAcc\\AppAuth\\ClCred0\\AAuthSecret", collection["AAUTHSECRET"]);
+                    ret = writeToMOFile(Constants.ACCESSPATH.CLCRED0_AAUTHSECRET, collection["AAUTHSECRET"]);
             }
             else if (authlevel.Equals("SRVCRED"))
             {
-                ret = writeToMOFile("DMAcc\\AppAuth\\ServCred0\\AAuthSecret", collection["AAUTHSECRET"]);
+                ret = writeToMOFile(Constants.ACCESSPATH.SERVCRED0_AAUTHSECRET, collection["AAUTHSECRET"]);
                 if (ret)
-                    ret = base64WriteToMoSettingFile("DMAcc\\AppAuth\\ServCred0\\AAuthData", collection["AAUTHDATA"]);
+                    ret = base64WriteToMoSettingFile(Constants.ACCESSPATH.SERVCRED0_AAUTHDATA, collection["AAUTHDATA"]);
             }
             return ret;
         }
@@ -221,14 +220,14 @@ namespace MomClientS
             switch (name)
             {
                 case "PROVIDER-ID":
-                    ret = writeToMOFile("DMAcc\\ServerID", value);
+                    ret = writeToMOFile(Constants.ACCESSPATH.SERVERID, value);
                     // ServerID is written first, and the same provider id is then reused as the
                     // server credential name.
                     if (!ret) break;
-                    ret = writeToMOFile("DMAcc\\AppAuth\\ServCred0\\AAuthName", value);
+                    ret = writeToMOFile(Constants.ACCESSPATH.SERVCRED0_AAUTHNAME, value);
                     break;
                 case "ADDR":
-                    ret = writeToMOFile("DMAcc\\AppAddr\\1\\Addr", value);
+                    ret = writeToMOFile(Constants.ACCESSPATH.APPADDR, value);
                     break;
             }
 
@@ -240,10 +239,10 @@ namespace MomClientS
         /// </summary>
         public bool writeDevInfo()
         {
-            writeToMOFile("DevDetail\\MACAddress", getMacAddr());
-            writeToMOFile("DevInfo\\DevId", getGDID());
-            writeToMOFile("DevInfo\\Man", getManufacturer());
-            writeToMOFile("DevInfo\\Mod", getModelName());
+            writeToMOFile(Constants.ACCESSPATH.DEVINFO_MACADDR, getMacAddr());
+            writeToMOFile(Constants.ACCESSPATH.DEVINFO_DEVID, getGDID());
+            writeToMOFile(Constants.ACCESSPATH.DEVINFO_MAN, getManufacturer());
+            writeToMOFile(Constants.ACCESSPATH.DEVINFO_MOD, getModelName());
             return true;
         }
         public static String EncodeTo64(String toEncode)
@@ -251,23 +250,21 @@ namespace MomClientS
             // Text is taken as UTF-16 before encoding, so the result only decodes back correctly
             // as UTF-16.
             byte[] toEncodeAsBytes = Encoding.Unicode.GetBytes(toEncode);
-            String returnValue = Convert.ToBase64String(toEncodeAsBytes);
-            return returnValue;
+            return Convert.ToBase64String(toEncodeAsBytes);
         }
 
         private bool writeToMOFile(string path, string value)
         {
             // Write MO with wirte MO 
-            return StructStorageInterface.MoStg.WriteMoValue(path + "\\__Value__", value) == 0 ? true : false;
+            return StructStorageInterface.MoStg.WriteMoValue(path + "\\__Value__", value) == 0;
         }
         private bool base64WriteToMoSettingFile(string path, string value)
         {
-            byte[] valueBytes = System.Text.Encoding.Unicode.GetBytes(value);
             // AAUTHDATA is expected to be Base64 and is stored as decoded bytes. Invalid Base64
             // throws FormatException.
             byte[] base64Bytes = Convert.FromBase64String(value);
             return StructStorageInterface.MoStg.WriteMoBinaryValue(path
-                                             + "\\__Value__", base64Bytes, base64Bytes.GetLength(0)) == 0 ? true : false;
+                                             + "\\__Value__", base64Bytes, base64Bytes.GetLength(0)) == 0;
         }
     }
 }

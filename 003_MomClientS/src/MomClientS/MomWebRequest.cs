@@ -21,7 +21,7 @@ namespace MomClientS
                 // The default proxy is updated only after the request object exists, so whether
                 // this request picks up the change depends on when the proxy is resolved.
                 NetworkSetting.it().UpdateDefaultProxy(url);
-                web.UserAgent = "MomClientWin8/1.00"; //アプリケーション名を入れる userAgent could not be null
+                web.UserAgent = Constants.MOM_USER_AGENT; //アプリケーション名を入れる userAgent could not be null
                 HttpWebResponse res = (HttpWebResponse)web.GetResponse();
 
                 using (Stream stream = res.GetResponseStream())
@@ -54,7 +54,7 @@ namespace MomClientS
 
                 NetworkSetting.it().UpdateDefaultProxy(url);
                 web.Method = "POST";
-                web.UserAgent = "MomClientWin8/1.00"; //アプリケーション名を入れる userAgent could not be null
+                web.UserAgent = Constants.MOM_USER_AGENT; //アプリケーション名を入れる userAgent could not be null
                 web.ContentType = "application/x-www-form-urlencoded";
 
                 byte[] bytes = Encoding.UTF8.GetBytes(postData);

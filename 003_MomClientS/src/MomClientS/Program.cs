@@ -15,10 +15,10 @@ namespace MomClientS
     static class Program
     {
         #region Constants
-        private const string DEF_EnrolParam_NoNeed = "/unenrol";
+        private const string OptionUnenrol = "/unenrol";
 
         private const string OptionSilent = "/silent";
-        private const string OptionEnrollFIle = "/enroll";
+        private const string OptionEnrollFile = "/enroll";
         #endregion
 
         static private bool showDisclaimer = false;
@@ -32,8 +32,8 @@ namespace MomClientS
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
             
-            bool needEnroll_Param = true;
-            bool IsSilent = false;
+            bool needEnroll = true;
+            bool isSilent = false;
 
             WriteEventLog(String.Join(" ", "Start:", String.Join(" ", args)), EventLogEntryType.Information);
 
@@ -42,13 +42,13 @@ namespace MomClientS
             {
                 switch (args[i])
                 {
-                    case DEF_EnrolParam_NoNeed:
-                        needEnroll_Param = false;
+                    case OptionUnenrol:
+                        needEnroll = false;
                         break;
                     case OptionSilent:
-                        IsSilent = true;
+                        isSilent = true;
                         break;
-                    case OptionEnrollFIle:
+                    case OptionEnrollFile:
                         // /enroll must be followed by a path, which is consumed here so it is not
                         // parsed as an option.
                         if (i + 1 < args.Length)
@@ -58,7 +58,7 @@ namespace MomClientS
                         }
                         else
                         {
-                            Environment.Exit(0x3001);
+                            Environment.Exit((int)Constants.ErrorCode.InvalidArgument);
                         }
                         break;
                 }
@@ -71,14 +71,14 @@ namespace MomClientS
             if (Environment.OSVersion.Version < criteriaVersion)
             {
                 String message = "対応OSバージョンでないため、インストールできません。\r\n" + Environment.OSVersion.ToString();
-                if(IsSilent)
+                if(isSilent)
                 {
                     WriteEventLog(message, EventLogEntryType.Error);
                 }else
                 {
                     MessageBox.Show(message, "インストールできません");
                 }
-                Environment.Exit(0x3002);
+                Environment.Exit((int)Constants.ErrorCode.InvalidOSVersion);
             }
             #endregion
             
@@ -86,19 +86,19 @@ namespace MomClientS
             // showDisclaimer set here.
             if (!setServerInfo())
             {
-                Environment.Exit(0x3003);
+                Environment.Exit((int)Constants.ErrorCode.InvalidServerInfo);
             }
 
             // Touching the instance here forces the settings file to load before any form starts.
             Object inputData = InputDataHolder.Instance;
 
-            if (IsSilent)
+            if (isSilent)
             {
-                runSilentInstall(needEnroll_Param);
+                runSilentInstall(needEnroll);
             }
             else
             {
-                if (needEnroll_Param)
+                if (needEnroll)
                 {
                     Application.Run(new StartUpForm(showDisclaimer));
                 }
@@ -205,7 +205,7 @@ namespace MomClientS
             if (inputData == null)
             {
                 WriteEventLog("no enrollSetting file", EventLogEntryType.Error);
-                Environment.Exit(0x3008);
+                Environment.Exit((int)Constants.ErrorCode.NoInputData);
                 return;
             }
 
@@ -223,7 +223,7 @@ namespace MomClientS
                 String.IsNullOrEmpty(inputData.enrollPassword) ||
                 String.IsNullOrEmpty(inputData.enrollOwnerName))
             {
-                Environment.Exit(0x3004);
+                Environment.Exit((int)Constants.ErrorCode.InvalidInputData);
             }
 
             Form1 f1 = new Form1();
@@ -247,11 +247,11 @@ namespace MomClientS
             {
                 // Creating an event source needs administrative rights; without them a
                 // SecurityException is swallowed and the message is lost.
-                if (!EventLog.SourceExists("mobiconnect enrollment"))
+                if (!EventLog.SourceExists(Constants.EventLogSourceName))
                 {
-                    EventLog.CreateEventSource("mobiconnect enrollment", "Application");
+                    EventLog.CreateEventSource(Constants.EventLogSourceName, "Application");
                 }
-                EventLog.WriteEntry("mobiconnect enrollment", content, type);
+                EventLog.WriteEntry(Constants.EventLogSourceName, content, type);
             }
             catch (System.Security.SecurityException) { } // ignored
         }
