@@ -223,8 +223,8 @@ namespace MobiConnectBootstrapper
                 // An empty argument is no switch and is ignored like other plain arguments.
                 if (args[i].Length > 0 && (args[i][0] == '/' || args[i][0] == '-'))
                 {
-                    var toLower = args[i].Substring(1).ToLower();
-                    switch (toLower)
+                    var switchName = args[i].Substring(1).ToLower();
+                    switch (switchName)
                     {
                         case "enroll":
                             // The enroll switch consumes the next argument as its path; a missing
@@ -376,7 +376,7 @@ namespace MobiConnectBootstrapper
                 }
                 else
                 {
-                    SetWindowLong(this.viewModel.ViewWindowHandle, GWL_STYLE, GetWindowLong(hwnd, GWL_STYLE) & ~WS_SYSMENU);
+                    SetWindowLong(hwnd, GWL_STYLE, GetWindowLong(hwnd, GWL_STYLE) & ~WS_SYSMENU);
                 }
             }
         }

@@ -105,7 +105,7 @@ namespace MobiConnectBootstrapper
         }
 
         const string regSubKeyPath = @"SOFTWARE\Lanvara\MomClient";
-        const string uninstallFlagPath = @"DB0EABC5-8F81-4F5A-9278-8F6B4545209F";
+        const string uninstallFlagValueName = @"DB0EABC5-8F81-4F5A-9278-8F6B4545209F";
         public bool HasUninstallableFlag
         {
             get
@@ -120,7 +120,7 @@ namespace MobiConnectBootstrapper
                         using (RegistryKey target = localMachine.OpenSubKey(regSubKeyPath))
                         {
                             if (target == null) continue;
-                            val = target.GetValue(uninstallFlagPath);
+                            val = target.GetValue(uninstallFlagValueName);
                             if (val != null) break;
                         }
                     }
@@ -141,7 +141,7 @@ namespace MobiConnectBootstrapper
                 {
                     using (RegistryKey target = localMachine.OpenSubKey(regSubKeyPath, true))
                     {
-                        target.SetValue(uninstallFlagPath, value ? 1 : 0);
+                        target.SetValue(uninstallFlagValueName, value ? 1 : 0);
                     }
                 }
             }
@@ -424,7 +424,7 @@ namespace MobiConnectBootstrapper
                 {
                     app.Window.Close();
                 }
-                app.ExitCode = 1602; // cancel
+                app.ExitCode = MobiConnectBootstrapperApplication.UserCancelled;
             },
             _ => CanCancel);
 
@@ -562,7 +562,7 @@ namespace MobiConnectBootstrapper
             {
                 if (IsDowngrade || installed)
                 {
-                    app.ExitCode = 3; // failure
+                    app.ExitCode = (int)MobiConnectBootstrapperApplication.ErrorCode.DowngradeError;
                     if (app.CanShowWindow())
                     {
                         app.ShowWarningMessageBoxAndExit(Properties.Resources.MessageDowngradeError);
@@ -575,7 +575,7 @@ namespace MobiConnectBootstrapper
                 }
                 else if (IsUpgrade && IsEarlyUpgrade())
                 {
-                    app.ExitCode = 2; // failure
+                    app.ExitCode = (int)MobiConnectBootstrapperApplication.ErrorCode.InvalidState;
                     if (app.CanShowWindow())
                     {
                         app.ShowWarningMessageBoxAndExit(Properties.Resources.MessageEarlyUpgrade);
