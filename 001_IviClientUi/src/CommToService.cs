@@ -107,11 +107,10 @@ namespace IviClientUi
                         w.Write(sendb);
                         w.Flush();
                     }
-                    catch (Exception e)
+                    catch (Exception)
                     {
                         // Write errors are swallowed and the method always returns 0, so a return
                         // value of 0 does not show that the service got the message.
-                        string x = e.Message;
                     }
                 }
             }
@@ -177,11 +176,11 @@ namespace IviClientUi
                         stream.ReadMode = System.IO.Pipes.PipeTransmissionMode.Message;
                         w.Write(sendb);
                         w.Flush();
-                        int bufferSize8 = stream.InBufferSize;
-                        byte[] recvBuffer = new byte[bufferSize8];
+                        int bufferSize = stream.InBufferSize;
+                        byte[] recvBuffer = new byte[bufferSize];
                         // A single Read in message mode is expected to return the whole reply, and
                         // the InBufferSize-sized buffer is assumed to hold it.
-                        r.Read(recvBuffer, 0, bufferSize8);
+                        r.Read(recvBuffer, 0, bufferSize);
                         // The reply repeats the 12-byte header, and its status word at offset 12
                         // is 0 on success. Any other status leaves ret at -1.
                         uint ret32 = BitConverter.ToUInt32(recvBuffer, 12);
@@ -245,9 +244,9 @@ namespace IviClientUi
                     {
                         w.Write(sendb);
                         w.Flush();
-                        int bufferSize8 = stream.InBufferSize;
-                        byte[] recvBuffer = new byte[bufferSize8];
-                        r.Read(recvBuffer, 0, bufferSize8);
+                        int bufferSize = stream.InBufferSize;
+                        byte[] recvBuffer = new byte[bufferSize];
+                        r.Read(recvBuffer, 0, bufferSize);
                         // The entries begin after the 12-byte header and the 4-byte status.
                         pos = 12;
                         uint ret32 = BitConverter.ToUInt32(recvBuffer, pos);
@@ -265,68 +264,67 @@ namespace IviClientUi
                             }
 
                             int startPos = pos;
-                            int unsignedLen = 0;
+                            int byteLength = 0;
                             /* get inf */
                             while (BitConverter.ToUInt16(recvBuffer, pos) != 0)
                             {
                                 pos+=2;
-                                unsignedLen+=2;
+                                byteLength+=2;
                             }
 
                             // The field is decoded without its terminator, and the following pos
                             // += 2 skips it. For example, "VPN" is 6 bytes, so pos moves forward
                             // 8.
-                            string strInf = Encoding.Unicode.GetString(recvBuffer, startPos, unsignedLen);
+                            string strInf = Encoding.Unicode.GetString(recvBuffer, startPos, byteLength);
                             pos += 2;
 
                             /* get title */
-                            unsignedLen = 0;
+                            byteLength = 0;
                             startPos = pos;
 
                             while (BitConverter.ToUInt16(recvBuffer, pos) != 0)
                             {
                                 pos += 2;
-                                unsignedLen += 2;
+                                byteLength += 2;
                             }
 
-                            string strTitle = Encoding.Unicode.GetString(recvBuffer, startPos, unsignedLen);
+                            string strTitle = Encoding.Unicode.GetString(recvBuffer, startPos, byteLength);
                             pos += 2;
 
                             /* get strDateTime */
-                            unsignedLen = 0;
+                            byteLength = 0;
                             startPos = pos;
 
                             while (BitConverter.ToUInt16(recvBuffer, pos) != 0)
                             {
                                 pos += 2;
-                                unsignedLen += 2;
+                                byteLength += 2;
                             }
 
-                            string strDateTime = Encoding.Unicode.GetString(recvBuffer, startPos, unsignedLen);
+                            string strDateTime = Encoding.Unicode.GetString(recvBuffer, startPos, byteLength);
                             pos += 2;
 
                             /* get index */
-                            unsignedLen = 0;
+                            byteLength = 0;
                             startPos = pos;
 
                             while (BitConverter.ToUInt16(recvBuffer, pos) != 0)
                             {
                                 pos += 2;
-                                unsignedLen += 2;
+                                byteLength += 2;
                             }
 
-                            string strIndex = Encoding.Unicode.GetString(recvBuffer, startPos, unsignedLen);
+                            string strIndex = Encoding.Unicode.GetString(recvBuffer, startPos, byteLength);
                             // The callback runs while the pipe is still open, so a slow handler
                             // holds the connection open too.
                             callback(strInf, strTitle, strDateTime, strIndex);
                             pos += 2;
-                            unsignedLen = 0;
+                            byteLength = 0;
                             startPos = pos;
                         }
                     }
-                    catch (Exception e)
+                    catch (Exception)
                     {
-                        string x = e.Message;
                     }
                 }
             }
@@ -368,18 +366,17 @@ namespace IviClientUi
                     {
                         w.Write(sendb);
                         w.Flush();
-                        int bufferSize8 = stream.InBufferSize;
-                        byte[] recvBuffer = new byte[bufferSize8];
-                        r.Read(recvBuffer, 0, bufferSize8);
+                        int bufferSize = stream.InBufferSize;
+                        byte[] recvBuffer = new byte[bufferSize];
+                        r.Read(recvBuffer, 0, bufferSize);
                         uint ret32 = BitConverter.ToUInt32(recvBuffer, 12);
                         if (ret32 == 0)
                         {
                             ret = 0;
                         }
                     }
-                    catch (Exception e)
+                    catch (Exception)
                     {
-                        string x = e.Message;
                     }
                 }
             }
@@ -415,16 +412,15 @@ namespace IviClientUi
                         {
                             w.Write(sendb);
                             w.Flush();
-                            int bufferSize8 = stream.InBufferSize;
-                            byte[] recvBuffer = new byte[bufferSize8];
-                            r.Read(recvBuffer, 0, bufferSize8);
+                            int bufferSize = stream.InBufferSize;
+                            byte[] recvBuffer = new byte[bufferSize];
+                            r.Read(recvBuffer, 0, bufferSize);
                             // The status word is returned as the config value itself rather than
                             // as a pass/fail flag.
                             ret = BitConverter.ToInt32(recvBuffer, 12);
                         }
-                        catch (Exception e)
+                        catch (Exception)
                         {
-                            string x = e.Message;
                         }
                     }
                 }
@@ -449,7 +445,7 @@ namespace IviClientUi
                         uint cmd = (uint)E_CMD.E_CMD_SET_ALOG_CONFIG;
                         // The service receives this flag as a 4-byte word, 1 or 0, not as a single
                         // bool byte.
-                        uint ow = onlyOnWifi ? (uint)1 : (uint)0;
+                        uint ow = onlyOnWifi ? 1u : 0u;
                         pos = setSendBuffer(sendb, pos, magic);
                         pos = setSendBuffer(sendb, pos, id);
                         pos = setSendBuffer(sendb, pos, cmd);
@@ -461,18 +457,17 @@ namespace IviClientUi
                         {
                             w.Write(sendb);
                             w.Flush();
-                            int bufferSize8 = stream.InBufferSize;
-                            byte[] recvBuffer = new byte[bufferSize8];
-                            r.Read(recvBuffer, 0, bufferSize8);
+                            int bufferSize = stream.InBufferSize;
+                            byte[] recvBuffer = new byte[bufferSize];
+                            r.Read(recvBuffer, 0, bufferSize);
                             uint ret32 = BitConverter.ToUInt32(recvBuffer, 12);
                             if (ret32 == 0)
                             {
                                 ret = 0;
                             }
                         }
-                        catch (Exception e)
+                        catch (Exception)
                         {
-                            string x = e.Message;
                         }
                     }
                 }

@@ -23,12 +23,12 @@ namespace IviClientUi
             // The mutex is kept in a static field, so it is not garbage collected, and ownership
             // lasts while the app runs.
             mutexObject = new System.Threading.Mutex(false, strAppConstName);
-            bool isAppExists = false;
+            bool isFirstInstance = false;
             
             // アプリケーションが既に起動しているかを検査
             // 二重起動防止のプログラム
-            isAppExists = mutexObject.WaitOne(0, false);
-            if (isAppExists == true)
+            isFirstInstance = mutexObject.WaitOne(0, false);
+            if (isFirstInstance)
             {
                 // メインメニュー以外の画面の場合
                 if (args.Length != 0)
