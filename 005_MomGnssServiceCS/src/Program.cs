@@ -41,7 +41,7 @@ namespace MomGnssServiceCS
             // InvariantCulture keeps a dot as the decimal separator, so the JSON stays valid under
             // any locale.
             Console.WriteLine(string.Format(CultureInfo.InvariantCulture, "{{\"latitude\":{0},\"longitude\":{1}}}",latitude,longitude));
-            return 0;
+            return GNSS_ERR_OK;
         }
 
         private static void ShowSettingToast()
@@ -76,10 +76,10 @@ namespace MomGnssServiceCS
         static async Task<int> GetLocation()
         {
             var retVal = GNSS_ERR_OK;
-            int timeout = 100;
+            int retryCount = 100;
 
             var geolocator = new Geolocator();
-            while (timeout > 0)
+            while (retryCount > 0)
             {
                 try
                 {
@@ -90,23 +90,23 @@ namespace MomGnssServiceCS
                       timeout: TimeSpan.FromSeconds(30));
                     return GNSS_ERR_OK;
                 }
-                catch (UnauthorizedAccessException e)
+                catch (UnauthorizedAccessException)
                 {
                     // Denied location access cannot be fixed by retrying, so the user is prompted
                     // once and the loop ends.
                     ShowSettingToast ();
-                    return retVal = GNSS_ERR_ACCESS;
+                    return GNSS_ERR_ACCESS;
                 }
-                catch (TaskCanceledException e)
+                catch (TaskCanceledException)
                 {
-                    --timeout;
+                    --retryCount;
                 }
-                catch (Exception e)
+                catch (Exception)
                 {
 					return GNSS_ERR_ACCESS;
                 }
             }
-            if (timeout <= 0)
+            if (retryCount <= 0)
                 retVal = GNSS_ERR_CANCELED;
 
             return retVal;
