@@ -151,7 +151,7 @@ namespace StructStorageInterface
                                               STGM.STGM_READWRITE | STGM.STGM_SHARE_EXCLUSIVE,
                                               null,
                                               0,
-                                              out storageList[level]) == 0)
+                                              out storageList[level]) == HRESULT.S_OK)
                 {
                     ret = -2;
 
@@ -164,7 +164,7 @@ namespace StructStorageInterface
                                                                 null,
                                                                 STGM.STGM_READWRITE | STGM.STGM_SHARE_EXCLUSIVE,
                                                                 null, 0,
-                                                                out storageList[level + 1]) != 0)
+                                                                out storageList[level + 1]) != HRESULT.S_OK)
                         {
                             ret = -3;
                             errOccured = true;
@@ -179,7 +179,7 @@ namespace StructStorageInterface
                                                                 System.IntPtr.Zero,
                                                                 STGM.STGM_READWRITE | STGM.STGM_SHARE_EXCLUSIVE,
                                                                 0,
-                                                                out istream) == 0)
+                                                                out istream) == HRESULT.S_OK)
                         {   // Write binary to MO file.
                             ret = -5;
                             // Writes size bytes, not buffer.Length, so size must not exceed the
@@ -261,7 +261,7 @@ namespace StructStorageInterface
                                               STGM.STGM_READWRITE | STGM.STGM_SHARE_EXCLUSIVE,
                                               null,
                                               0,
-                                              out storageList[level]) == 0)
+                                              out storageList[level]) == HRESULT.S_OK)
                 {
                     ret = -2;
 
@@ -272,7 +272,7 @@ namespace StructStorageInterface
                                                                 null,
                                                                 STGM.STGM_READWRITE | STGM.STGM_SHARE_EXCLUSIVE,
                                                                 null, 0,
-                                                                out storageList[level + 1]) != 0)
+                                                                out storageList[level + 1]) != HRESULT.S_OK)
                         {
                             ret = -3;
                             errOccured = true;
@@ -287,7 +287,7 @@ namespace StructStorageInterface
                                                                System.IntPtr.Zero,
                                                                STGM.STGM_READWRITE | STGM.STGM_SHARE_EXCLUSIVE,
                                                                0,
-                                                               out istream) == 0)
+                                                               out istream) == HRESULT.S_OK)
                         {
                             stg.cbSize = 0;
                             istream.Stat(out stg, STATFLAG_NONAME);
